@@ -1,3 +1,4 @@
+using System;
 using System.IO.Ports;
 using System.Resources;
 using System.Windows.Forms;
@@ -56,6 +57,13 @@ namespace LanviVex
     Legacy_BlueMETER_JAPAN  = 17,
     Legacy_BlueTC           = 18,
 
+    LaserCollimator = 38,
+    Zeromatic30     = 39,
+    Zeromatic40     = 40,
+    Zeromatic50     = 41,
+    Zeromatic60     = 42,
+    Zeromatic70     = 43,
+    Zeromatic80     = 44,
   }
 
   /// <summary>
@@ -107,5 +115,21 @@ namespace LanviVex
     ReadBuildNumber_Pending_ReadDeviceTypeAndHasRadioAndRadioEnable_Pending,
     ReadBuildNumber_Done,
     ReadBuildNumber_Error,
+  }
+
+  /// <summary>
+  /// Times are DateTime ticks of 100 ns, so 20,000,000 is 2 s.
+  /// </summary>
+  public class Timer
+  {
+    public static Int64 DateTimeNow()
+    {
+      return DateTime.Now.Ticks;
+    }
+
+    public static Boolean DelayExpiredSince(Int64 nDelay, Int64 nSince)
+    {
+      return DateTimeNow() - nSince >= nDelay;
+    }
   }
 }

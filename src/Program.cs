@@ -17,6 +17,7 @@ namespace LanviVex
       try
       {
         cLanviVex = new LanviVex();
+        AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(cLanviVex.UnhandledExceptionTrapper);
         Application.Run(cLanviVex);
       }
       catch { }
