@@ -466,6 +466,20 @@ namespace LanviVex {
       default:
         return "??????";
 	 	  }
+    case DeviceName.ZeroHLS32:
+	 	  switch (eDeviceBrand) {
+	 	  case DeviceBrand.Calsaria:
+	 		  return "ZeroHLS32";
+      default:
+        return "??????";
+	 	  }
+    case DeviceName.calsariaCUBE:
+	 	  switch (eDeviceBrand) {
+	 	  case DeviceBrand.Calsaria:
+	 		  return "calsariaCUBE";
+      default:
+        return "??????";
+	 	  }
 	  default:
       return "Unknown";
 	 	}
