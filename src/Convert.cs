@@ -15,11 +15,11 @@ namespace LanviVex
     /// </summary>
     public static String DeviceNameAndSerialNr19_to_SerialNr(Int32 nSerialNr19, DeviceName eDeviceName)
     {
-      // Values of 10000 or less give "-----"; above that, the leading letter is value / 10000 +
-      // 64, so 1 to 26 map to 'A' to 'Z', followed by the last four digits. Example: 23456 gives
-      // "B3456".
+      // Values of 10000 or less, and of 270000 or more, give "-----"; in between, the leading
+      // letter is value / 10000 + 64, so 1 to 26 map to 'A' to 'Z', followed by the last four
+      // digits. Example: 23456 gives "B3456".
       StringBuilder cTmp = new StringBuilder();
-      if (nSerialNr19 > 27 * 10000 || nSerialNr19 > 1 * 10000)
+      if (nSerialNr19 < 27 * 10000 && nSerialNr19 > 1 * 10000)
       {
         Int32 nTmp = nSerialNr19 / 10000;
         Char cTmp1 = (Char)(nTmp + 64);

@@ -94,6 +94,12 @@ namespace LanviVex.Tests
       }
     }
 
+    public void Pump(int nMilliseconds)
+    {
+      Stopwatch oWatch = Stopwatch.StartNew();
+      Until(() => oWatch.ElapsedMilliseconds >= nMilliseconds, nMilliseconds / 1000 + 5);
+    }
+
     public void WaitFor(string cState, int nSeconds = 30)
     {
       Until(() => State == cState, nSeconds);
