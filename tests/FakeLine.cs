@@ -19,20 +19,22 @@ namespace LanviVex.Tests
     [DllImport("libc")] private static extern int close(int nFd);
 
     private readonly int nMaster;
+    private readonly Thread oThread;
+    private volatile bool fDisposed;
     public readonly Port cPort;
 
     public FakeLine(int nBaudrate, byte nTerminator, Func<string, byte[]> fAnswer)
     {
-      nMaster = posix_openpt(2 | 0x100);
+      nMaster = posix_openpt(2 | 0x100 | 0x80000);
       grantpt(nMaster);
       unlockpt(nMaster);
       cPort = new Port(null, Marshal.PtrToStringAnsi(ptsname(nMaster)), nBaudrate);
-      new Thread(() =>
+      oThread = new Thread(() =>
       {
         byte[] aBuffer = new byte[4096];
         string cReceived = "";
         int nCount;
-        while ((nCount = read(nMaster, aBuffer, aBuffer.Length)) > 0)
+        while (!fDisposed && (nCount = read(nMaster, aBuffer, aBuffer.Length)) > 0)
         {
           cReceived += System.Text.Encoding.GetEncoding(28591).GetString(aBuffer, 0, nCount);
           if (cReceived[cReceived.Length - 1] == nTerminator)
@@ -44,7 +46,8 @@ namespace LanviVex.Tests
               write(nMaster, aAnswer, aAnswer.Length);
           }
         }
-      }) { IsBackground = true }.Start();
+      }) { IsBackground = true };
+      oThread.Start();
     }
 
     /// <summary>An answer frame as Device.cs parses it: '~'s, 12 characters, their sum, CR.</summary>
@@ -59,7 +62,9 @@ namespace LanviVex.Tests
 
     public void Dispose()
     {
+      fDisposed = true;
       cPort.Dispose();
+      oThread.Join(1000);
       close(nMaster);
     }
   }

@@ -30,7 +30,10 @@ namespace LanviVex.Tests
         {
           UseShellExecute = false,
           RedirectStandardOutput = true,
+          RedirectStandardError = true,
         });
+        cDevice.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (aDeviceLog) aDeviceLog.Add(e.Data); };
+        cDevice.BeginErrorReadLine();
         cDevice.OutputDataReceived += (s, e) => { if (e.Data != null) lock (aDeviceLog) aDeviceLog.Add(e.Data); };
         cDevice.BeginOutputReadLine();
         Until(() => DeviceLog.Contains("ready " + PortName), 10);
@@ -88,7 +91,7 @@ namespace LanviVex.Tests
       while (!fCondition())
       {
         if (oWatch.Elapsed.TotalSeconds > nSeconds)
-          throw new TimeoutException("still " + (Form == null ? "starting" : State + " / " + Text("UpgradeProgress_TextBox")));
+          throw new TimeoutException("still " + (Form == null ? "starting" : State + " / " + Text("UpgradeProgress_TextBox")) + "; device: " + string.Join(" | ", DeviceLog));
         Application.DoEvents();
         Thread.Sleep(1);
       }
