@@ -8,7 +8,7 @@ namespace LanviVex.Tests
 {
   public class FirmwareTests
   {
-    private static Firmware Load(DeviceName eDeviceName)
+    internal static Firmware Load(DeviceName eDeviceName)
     {
       Device cDevice = new Device();
       cDevice.eDeviceName = eDeviceName;

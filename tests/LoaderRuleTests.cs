@@ -6,13 +6,6 @@ namespace LanviVex.Tests
   /// <summary>Rules the upgrade rests on: what counts as a written block, and the baud fallback.</summary>
   public class LoaderRuleTests
   {
-    private static Firmware Load(DeviceName eDeviceName)
-    {
-      Device cDevice = new Device();
-      cDevice.eDeviceName = eDeviceName;
-      return new Firmware(cDevice);
-    }
-
     [Fact]
     public void LoaderAnswerWithBadChecksumDoesNotCountAsWritten()
     {
@@ -20,7 +13,7 @@ namespace LanviVex.Tests
       using (FakeLine oLine = new FakeLine(57600, (byte)'|', c => FakeLine.Answer(1, nSumError)))
       {
         Device cDevice = new Device(oLine.cPort);
-        Firmware cFirmware = Load(DeviceName.BlueLEVEL);
+        Firmware cFirmware = FirmwareTests.Load(DeviceName.BlueLEVEL);
         Assert.False(cDevice.Loader_WriteBlock64ToProg(cFirmware, 2));
         nSumError = 0;
         Assert.True(cDevice.Loader_WriteBlock64ToProg(cFirmware, 2));
@@ -34,7 +27,7 @@ namespace LanviVex.Tests
       using (FakeLine oLine = new FakeLine(9600, 0x03, c => new byte[] { nReply }))
       {
         Device cDevice = new Device(oLine.cPort);
-        Firmware cFirmware = Load(DeviceName.Levelmeter2000);
+        Firmware cFirmware = FirmwareTests.Load(DeviceName.Levelmeter2000);
         Assert.False(cDevice.Loader_WriteBlock64ToProg(cFirmware, 4));
         nReply = 0x55;
         Assert.True(cDevice.Loader_WriteBlock64ToProg(cFirmware, 4));
@@ -52,7 +45,7 @@ namespace LanviVex.Tests
         oWizard.WaitFor("PortSelection_Manual_Pending", 10);
         Device cDevice = new Device(oLine.cPort);
         cDevice.eDeviceName = eDeviceName;
-        Firmware cFirmware = new Firmware(cDevice);
+        Firmware cFirmware = FirmwareTests.Load(eDeviceName);
         cFirmware.nCurrentBlock = 8;
         oWizard.SetField("cPort", oLine.cPort);
         oWizard.SetField("cDevice", cDevice);
