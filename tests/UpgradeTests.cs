@@ -20,6 +20,17 @@ namespace LanviVex.Tests
       Assert.Equal("upgrade " + cBuild, oWizard.DeviceLog.Last());
     }
 
+    /// <summary>Presses "Select Device" while the search runs and picks the name.</summary>
+    private static void SelectManually(Wizard oWizard, string cDeviceCName)
+    {
+      oWizard.Search();
+      oWizard.WaitFor("DeviceSelection_Automatic_Pending_ScanForUpgradeDevice_Pending");
+      Assert.Equal("Select Device", oWizard.Text("button_Next"));
+      oWizard.Click("button_Next");
+      oWizard.WaitFor("DeviceSelection_Manual_Pending");
+      oWizard.Field<ComboBox>("DeviceCName_ComboBox").SelectedItem = cDeviceCName;
+    }
+
     private static string[] Blocks(Wizard oWizard)
     {
       return oWizard.DeviceLog.Where(c => c.StartsWith("block ")).ToArray();
@@ -99,12 +110,7 @@ namespace LanviVex.Tests
     {
       using (Wizard oWizard = new Wizard("BlueTC --build 150 --no-query"))
       {
-        oWizard.Search();
-        oWizard.WaitFor("DeviceSelection_Automatic_Pending_ScanForUpgradeDevice_Pending");
-        Assert.Equal("Select Device", oWizard.Text("button_Next"));
-        oWizard.Click("button_Next");
-        oWizard.WaitFor("DeviceSelection_Manual_Pending");
-        oWizard.Field<ComboBox>("DeviceCName_ComboBox").SelectedItem = "BlueTC";
+        SelectManually(oWizard, "BlueTC");
         Assert.NotNull(oWizard.Field<PictureBox>("DeviceCName_PictureBox").Image);
         Assert.Equal("connect blue cable and power", oWizard.Text("UpgradeProgress_TextBox"));
         Assert.Equal("171", oWizard.Text("LoaderFirmware_TextBox"));
@@ -121,10 +127,7 @@ namespace LanviVex.Tests
     {
       using (Wizard oWizard = new Wizard("Levelmeter2000"))
       {
-        oWizard.Search();
-        oWizard.Click("button_Next");
-        oWizard.WaitFor("DeviceSelection_Manual_Pending");
-        oWizard.Field<ComboBox>("DeviceCName_ComboBox").SelectedItem = "LEVELMETER 2000";
+        SelectManually(oWizard, "LEVELMETER 2000");
         oWizard.Click("button_Next");
         oWizard.Until(() => oWizard.Text("UpgradeProgress_TextBox") == "switch device on", 10);
         oWizard.WaitFor("FirmwareUpgrade_RestartAfterWritingSuccessful_Pending", 300);
