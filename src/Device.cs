@@ -583,7 +583,7 @@ namespace LanviVex
 
 						    lpMsgNr[0] = ((aOutputData[nInputDataOutIndex-25+0] << 4) + (aOutputData[nInputDataOutIndex-25+1] << 0));
 						    lpMsgSrc[0] = ((aOutputData[nInputDataOutIndex-25+3] << 4) + (aOutputData[nInputDataOutIndex-25+4] << 0));
-						    lpMsgTime[0] = ((aOutputData[nInputDataOutIndex-25+5] << 12) + (aOutputData[nInputDataOutIndex-25+6] << 4) + (aOutputData[nInputDataOutIndex-25+7] << 4) + (aOutputData[nInputDataOutIndex-25+8] << 0));
+						    lpMsgTime[0] = ((aOutputData[nInputDataOutIndex-25+5] << 12) + (aOutputData[nInputDataOutIndex-25+6] << 8) + (aOutputData[nInputDataOutIndex-25+7] << 4) + (aOutputData[nInputDataOutIndex-25+8] << 0));
 						    lpMsgInfo[0] = ((aOutputData[nInputDataOutIndex-25+9] << 4) + (aOutputData[nInputDataOutIndex-25+10] << 0));
 						    return true;
 						  }

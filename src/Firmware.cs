@@ -158,7 +158,7 @@ namespace LanviVex
         nMaxCPLD = 0;
         // An unknown model leaves the resource name null, so no stream is found and the load fails
         // with an error rather than an empty image.
-        cStreamReader = new StreamReader(presentAssembly.GetManifestResourceStream("LanviVex." + cResourceNameHexFileMCU));
+        using (cStreamReader = new StreamReader(presentAssembly.GetManifestResourceStream("LanviVex." + cResourceNameHexFileMCU)))
         while (!cStreamReader.EndOfStream)
         {
           cLine = cStreamReader.ReadLine();
@@ -269,7 +269,7 @@ namespace LanviVex
         {
           // The resources file shares the same buffer and section base variable, so its base is
           // whatever the MCU file left until its own type 04 record.
-          cStreamReader = new StreamReader(presentAssembly.GetManifestResourceStream("LanviVex." + cResourceNameHexFileCPLD));
+          using (cStreamReader = new StreamReader(presentAssembly.GetManifestResourceStream("LanviVex." + cResourceNameHexFileCPLD)))
           while (!cStreamReader.EndOfStream)
           {
             cLine = cStreamReader.ReadLine();

@@ -162,7 +162,10 @@ namespace LanviVex {
       // display names.
       foreach (DeviceBrand eDeviceBrand in this.aDeviceBrands)
         foreach (DeviceName eDeviceName in this.aDeviceNames) {
-          if ((this.Image_DeviceCName(eDeviceName, eDeviceBrand) != null) && (this.Firmware_DeviceCName(eDeviceName, eDeviceBrand) != null) ) {
+          System.Drawing.Image oImage = this.Image_DeviceCName(eDeviceName, eDeviceBrand);
+          if (oImage != null)
+            oImage.Dispose();
+          if ((oImage != null) && (this.Firmware_DeviceCName(eDeviceName, eDeviceBrand) != null) ) {
             string cDeviceCName = this.Text_DeviceCName(eDeviceName, eDeviceBrand);
 	          if (!this.aDeviceCNames.Contains(cDeviceCName)) {
 	            this.aDeviceCNames.Add(cDeviceCName);
@@ -781,6 +784,7 @@ namespace LanviVex {
   private void Write_UpgradeProgress_ProgressBar_Text(String cText) {
     Graphics oGraphics = this.UpgradeProgress_ProgressBar.CreateGraphics();
     oGraphics.DrawString(cText, this.UpgradeProgress_TextBox.Font, Brushes.Black, new PointF(this.UpgradeProgress_ProgressBar.Width / 2 - (oGraphics.MeasureString(cText, this.UpgradeProgress_TextBox.Font).Width / 2.0F), this.UpgradeProgress_ProgressBar.Height / 2 - (oGraphics.MeasureString(cText, this.UpgradeProgress_TextBox.Font).Height / 2.0F)));
+    oGraphics.Dispose();
   }
 
   /// <summary>
@@ -1024,6 +1028,8 @@ namespace LanviVex {
             this.DeviceCName_TextBox.Text = this.Text_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
             this.DeviceCName_ComboBox.Hide();
             this.DeviceCName_TextBox.Show();
+            if (this.DeviceCName_PictureBox.Image != null)
+              this.DeviceCName_PictureBox.Image.Dispose();
             this.DeviceCName_PictureBox.Image = this.Image_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
             this.DeviceCName_PictureBox.Show();
 
@@ -1343,6 +1349,8 @@ namespace LanviVex {
 	        this.DeviceCName_TextBox.Text = this.Text_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
 	        this.DeviceCName_ComboBox.Hide();
 	        this.DeviceCName_TextBox.Show();
+	        if (this.DeviceCName_PictureBox.Image != null)
+	          this.DeviceCName_PictureBox.Image.Dispose();
 	        this.DeviceCName_PictureBox.Image = this.Image_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
 	        this.DeviceCName_PictureBox.Show();
 
@@ -1428,6 +1436,8 @@ namespace LanviVex {
       this.DeviceCName_ComboBox.Hide();
       this.DeviceCName_TextBox.Text = this.Text_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
       this.DeviceCName_TextBox.Show();
+      if (this.DeviceCName_PictureBox.Image != null)
+        this.DeviceCName_PictureBox.Image.Dispose();
       this.DeviceCName_PictureBox.Image = this.Image_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
       this.DeviceCName_PictureBox.Show();
       this.DeviceType_Label.Hide();
@@ -1831,6 +1841,8 @@ namespace LanviVex {
       	case LoaderState.DeviceSelection_Manual_Pending:
           cDevice.eDeviceName = DeviceName_From_DeviceCName(this.DeviceCName_ComboBox.Text);
           cDevice.eDeviceBrand = DeviceBrand_From_DeviceCName(this.DeviceCName_ComboBox.Text);
+          if (this.DeviceCName_PictureBox.Image != null)
+            this.DeviceCName_PictureBox.Image.Dispose();
           this.DeviceCName_PictureBox.Image = this.Image_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
           this.DeviceCName_PictureBox.Show();
           this.DeviceCName_TextBox.Text = this.Text_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand);
@@ -1853,6 +1865,8 @@ namespace LanviVex {
           DeviceBrand eDeviceBrand = DeviceBrand_From_DeviceCName(this.DeviceCName_ComboBox.Text);
           DeviceType eDeviceType = this.DeviceType_From_DeviceType(this.DeviceType_ComboBox.Text);
 
+          if (this.DeviceCName_PictureBox.Image != null)
+            this.DeviceCName_PictureBox.Image.Dispose();
           this.DeviceCName_PictureBox.Image = this.Image_DeviceCName(eDeviceName, eDeviceBrand);
           this.DeviceCName_PictureBox.Show();
           break;

@@ -8,8 +8,8 @@ namespace LanviVex
     static private LanviVex cLanviVex;
 
     /// <summary>
-    /// The form runs on an MTA thread; any exception escaping Application.Run ends the program
-    /// silently.
+    /// The form runs on an MTA thread; any exception escaping Application.Run is shown in a message
+    /// box, then the program ends.
     /// </summary>
     [MTAThread]
     static void Main()
@@ -20,7 +20,7 @@ namespace LanviVex
         AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(cLanviVex.UnhandledExceptionTrapper);
         Application.Run(cLanviVex);
       }
-      catch { }
+      catch (Exception e) { MessageBox.Show(e.Message); }
     }
   }
 }
