@@ -1061,14 +1061,14 @@ namespace LanviVex
 
 
 
-		public Boolean WriteDeviceBrand(DeviceBrand eDeviceType)
+		public Boolean WriteDeviceBrand(DeviceBrand eDeviceBrand)
 		{
 			  UInt32[] aDataIn = new UInt32[1];
 
 
 			// 0xAA41 in the upper half selects the brand write; only the low nibble of the brand
 			// is sent.
-			if(TransferMessageToBlueSYSTEM_2009(0x0E, 0xAA410000 + ((UInt32)eDeviceType & 0xF), aDataIn))
+			if(TransferMessageToBlueSYSTEM_2009(0x0E, 0xAA410000 + ((UInt32)eDeviceBrand & 0xF), aDataIn))
 			{
 			  return true;
 			}
@@ -1794,7 +1794,7 @@ namespace LanviVex
 
 			// Retries only when no valid answer arrived. An answer whose low byte is not 1 ends at
 			// once with false.
-			for (int j5 = 0; j5 < 5; j5++)
+			for (int r = 0; r < 5; r++)
 			{
 				if (TransferMessageToPIC18FxxxxOk(0x0C, 0x33040000, null, 0, 0, aDataIn, 500))  // upgrade
 				{

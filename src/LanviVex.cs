@@ -1836,7 +1836,7 @@ namespace LanviVex {
   /// DeviceSelection_Manual_Init and builds cFirmware from them. The instruction text comes from
   /// TextInfo_DeviceCName.
   /// </summary>
-  private void DeviceName_ComboBox_SelectedIndexChanged(object sender, System.EventArgs e) {
+  private void DeviceCName_ComboBox_SelectedIndexChanged(object sender, System.EventArgs e) {
       	switch (eLoaderState) {
       	case LoaderState.DeviceSelection_Manual_Pending:
           cDevice.eDeviceName = DeviceName_From_DeviceCName(this.DeviceCName_ComboBox.Text);
@@ -2066,7 +2066,7 @@ namespace LanviVex {
       this.DeviceCName_ComboBox.Name = "DeviceCName_ComboBox";
       this.DeviceCName_ComboBox.Size = new System.Drawing.Size(242, 33);
       this.DeviceCName_ComboBox.TabIndex = 23;
-      this.DeviceCName_ComboBox.SelectedIndexChanged += new System.EventHandler(this.DeviceName_ComboBox_SelectedIndexChanged);
+      this.DeviceCName_ComboBox.SelectedIndexChanged += new System.EventHandler(this.DeviceCName_ComboBox_SelectedIndexChanged);
       this.DeviceCName_ComboBox.TextUpdate += new System.EventHandler(this.DeviceCName_ComboBox_TextUpdate);
       this.DeviceCName_ComboBox.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.DeviceCName_ComboBox_KeyPress);
       // 
