@@ -133,7 +133,7 @@ namespace LanviVex
         byte nCheckSum;
         uint i;
         uint j;
-        uint nLen;
+        uint nRecordAddress;
         UInt32 nMaxCPLD;
         nSectionBaseAddress = 0;
 
@@ -210,10 +210,9 @@ namespace LanviVex
           switch (aRow[3])
           {
             case 0x00:
-              // This holds the 16-bit record address, not a length, which is then added to the
-              // current base.
-              nLen = (uint)((aRow[1] << 8) + aRow[2]);
-              nAddress = nSectionBaseAddress + nLen;
+              // The 16-bit record address is added to the current base.
+              nRecordAddress = (uint)((aRow[1] << 8) + aRow[2]);
+              nAddress = nSectionBaseAddress + nRecordAddress;
               if (cDevice.eDeviceName == DeviceName.BlueCLINO ||
                   cDevice.eDeviceName == DeviceName.BlueMETER_SIGMA ||
                   cDevice.eDeviceName == DeviceName.BlueLEVEL_2D ||
@@ -315,10 +314,10 @@ namespace LanviVex
             switch (aRow[3])
             {
               case 0x00:
-                nLen = (uint)((aRow[1] << 8) + aRow[2]);
+                nRecordAddress = (uint)((aRow[1] << 8) + aRow[2]);
                 // Resources data goes 0x80000 above its record address, after the 512 KiB MCU
                 // window.
-                nAddress = (UInt32)(nSectionBaseAddress + nLen + 0x80000);
+                nAddress = (UInt32)(nSectionBaseAddress + nRecordAddress + 0x80000);
                 if (cDevice.eDeviceName == DeviceName.BlueCLINO ||
                     cDevice.eDeviceName == DeviceName.BlueMETER_SIGMA ||
                     cDevice.eDeviceName == DeviceName.BlueLEVEL_2D ||

@@ -803,8 +803,6 @@ namespace LanviVex {
     ExecState eExecState;
    
 
-    long lEndDateTime;
-
     // The timer stays enabled throughout. EnableTimerEventAfter only sets the interval for the
     // next ticks, so a state that does not call it keeps the previous interval.
     switch (this.eLoaderState) {
@@ -1092,8 +1090,8 @@ namespace LanviVex {
 
     case LoaderState.DeviceSelection_Automatic_Pending_ScanForMinilevel_Pending:
 
-      lEndDateTime = Timer.DateTimeNow();
-      if (lEndDateTime > this.nEndDateTime_Automatic_Scan) {
+      nNow = Timer.DateTimeNow();
+      if (nNow > this.nEndDateTime_Automatic_Scan) {
 	      this.eLoaderState = LoaderState.DeviceSelection_Manual_Init;
         this.EnableTimerEventAfter(0);
         break;
