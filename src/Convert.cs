@@ -22,8 +22,7 @@ namespace LanviVex
       if (nSerialNr19 < 27 * 10000 && nSerialNr19 > 1 * 10000)
       {
         Int32 nTmp = nSerialNr19 / 10000;
-        Char cTmp1 = (Char)(nTmp + 64);
-        cTmp.Append((Char)cTmp1);
+        cTmp.Append((Char)(nTmp + 64));
         nTmp = nSerialNr19 / 1000 % 10;
         cTmp.Append((Char)(nTmp + 48));
         nTmp = nSerialNr19 / 100 % 10;

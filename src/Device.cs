@@ -171,15 +171,15 @@ namespace LanviVex
 			// characters, ended by CR (0x0D). Indices 6..19 are filled with raw nibbles 0..15
 			// first and only turned into ASCII by the loop further down, so every checksum here is
 			// summed over nibble values, not over characters.
-			aOutputData[0] = (Byte)(0x55);
-			aOutputData[1] = (Byte)(0x7E);
-			aOutputData[2] = (Byte)(0x7E);
-			aOutputData[3] = (Byte)(0x7E);
-			aOutputData[4] = (Byte)(0x7E);
-			aOutputData[5] = (Byte)(0x7E);
-			aOutputData[6] = (Byte)(0x0F);	// MSG_INFO  // 0x00 = no responce message, 0x0F = responce message
-			aOutputData[7] = (Byte)(0x0F);	// MSG_TIME_ulc
-			aOutputData[8] = (Byte)(0x01);	// class of addressed device
+			aOutputData[0] = 0x55;
+			aOutputData[1] = 0x7E;
+			aOutputData[2] = 0x7E;
+			aOutputData[3] = 0x7E;
+			aOutputData[4] = 0x7E;
+			aOutputData[5] = 0x7E;
+			aOutputData[6] = 0x0F;	// MSG_INFO  // 0x00 = no responce message, 0x0F = responce message
+			aOutputData[7] = 0x0F;	// MSG_TIME_ulc
+			aOutputData[8] = 0x01;	// class of addressed device
 			aOutputData[9] = (Byte)(nOpcode);
 			// The 32-bit argument goes out most significant nibble first, eight characters.
 			aOutputData[10] = (Byte)((nOutputData >> 28) & 0x0F);
@@ -203,7 +203,7 @@ namespace LanviVex
 			if(lpExtendedData == null)
 			{
 			  nExtendedDataCount = 0;
-			  aOutputData[20] = (Byte)(0x0D);
+			  aOutputData[20] = 0x0D;
 			  nLen = 21;
 
 			  nDelayMS = nExecutionDelayMS;
@@ -222,7 +222,7 @@ namespace LanviVex
 			  }
 			  aOutputData[20+2*nExtendedDataCount+0] = (Byte)((nCheckSum >> 4) & 0x0F);
 			  aOutputData[20+2*nExtendedDataCount+1] = (Byte)((nCheckSum >> 0) & 0x0F);
-			  aOutputData[20+2*nExtendedDataCount+2] = (Byte)(0x0D);
+			  aOutputData[20+2*nExtendedDataCount+2] = 0x0D;
 			  nLen = 20+2*nExtendedDataCount+3;
 
 			  nDelayMS = nExecutionDelayMS;
@@ -604,8 +604,8 @@ namespace LanviVex
 		{
 			Byte[] aOutputData = new Byte[10000];
 
-			aOutputData[0] = (Byte)(0x51);
-			aOutputData[1] = (Byte)(0x55);		// ClasAdr "U" is answered
+			aOutputData[0] = 0x51;
+			aOutputData[1] = 0x55;		// ClasAdr "U" is answered
 			aOutputData[2] = 0x7E;
 			aOutputData[3] = 0x7E;
 			aOutputData[4] = 0x7E;
@@ -1337,7 +1337,7 @@ namespace LanviVex
 
 			// On failure the level is reported as 0x14. The type check below treats 0x14 as
 			// ordinary Wireless.
-			lpRadioOutputPowerLevel[0] = (Int32)(0x14);
+			lpRadioOutputPowerLevel[0] = 0x14;
 			return (false);
 		}
 
@@ -1360,7 +1360,7 @@ namespace LanviVex
 			  eDeviceBrand = (DeviceBrand)((UInt16)(aDataIn[0]) & 0x00FF);
 			  eDeviceType = (DeviceType)((UInt16)(aDataIn[0] >> 8) & 0x00FF);
 			  ReadRadioOutputPowerLevel(lTempRadioOutputPowerLevel);
-			  fRadioEnable = (Boolean)((((UInt16)(aDataIn[0] >> 16) & 0x000F) > 0x0000));
+			  fRadioEnable = (((UInt16)(aDataIn[0] >> 16) & 0x000F) > 0x0000);
 
 				if((Int32)(eDeviceBrand) > 3 || (Int32)(eDeviceBrand) < 1)
 				{
@@ -1386,7 +1386,7 @@ namespace LanviVex
 					{
 					  eDeviceType = DeviceType.Wireless;
 					}
-					fRadioEnable = (Boolean)((((UInt16)(aDataIn[0] >> 16) & 0x000F) & 0x0001) != 0x00000000);
+					fRadioEnable = ((((UInt16)(aDataIn[0] >> 16) & 0x000F) & 0x0001) != 0x00000000);
 				  }
 				  else if(eDeviceType == DeviceType.Wireless)
 				  {
@@ -1611,7 +1611,7 @@ namespace LanviVex
 					nSerialNr19 = 0;
 				}
 
-				return (Convert.DeviceNameAndSerialNr19_to_SerialNr((Int32)nSerialNr19, eDeviceName));
+				return (Convert.DeviceNameAndSerialNr19_to_SerialNr(nSerialNr19, eDeviceName));
 			}
 
 			return (null);
@@ -1718,7 +1718,7 @@ namespace LanviVex
 				  // 512-byte sector number. Example: nBlockNr 16 means offset 1024, sector 2. The
 				  // timeout scales with baud rate: at 115200, 11000000/115200 + 100 = 195 ms. The
 				  // low byte of the answer must be 1.
-				  if(TransferMessageToPIC18FxxxxOk(0x0C, (UInt32)(0x33010000 + nBlockNr/8), cFirmware.aRomData, (Int32)(nBlockNr*64), 512, Data, (Int32)(11*1000*1000/cPort.GetBaudRate() + 100)))
+				  if(TransferMessageToPIC18FxxxxOk(0x0C, (UInt32)(0x33010000 + nBlockNr/8), cFirmware.aRomData, nBlockNr*64, 512, Data, 11*1000*1000/cPort.GetBaudRate() + 100))
 				  {
 					if((Byte)(Data[0]) == 1)
 					{
@@ -1735,7 +1735,7 @@ namespace LanviVex
 				case FirmwareType.ZeroHLS32:
 
 				  // 128 bytes per call, so nBlockNr/2 is the 128-byte sector number.
-				  if(TransferMessageToPIC18FxxxxOk(0x0C, (UInt32)(0x33010000 + nBlockNr/2), cFirmware.aRomData, (Int32)(nBlockNr*64), 128, Data, (Int32)(11*1000*1000/cPort.GetBaudRate() + 100)))
+				  if(TransferMessageToPIC18FxxxxOk(0x0C, (UInt32)(0x33010000 + nBlockNr/2), cFirmware.aRomData, nBlockNr*64, 128, Data, 11*1000*1000/cPort.GetBaudRate() + 100))
 				  {
 					if(((Byte)Data[0]) == 1)
 					{
@@ -1753,7 +1753,7 @@ namespace LanviVex
 				case FirmwareType.Clino2000:
 				  // 256 bytes starting at 0x80000 + nBlockNr*64. Success requires the loader's
 				  // 0x55 reply, not just any answer.
-				  if(TransferMessageSectorToLoaderLM2000CL2000(cFirmware.aRomData, (Int32)((Int32)nBlockNr*64+0x080000), 256, fWriteVerfied) == true)
+				  if(TransferMessageSectorToLoaderLM2000CL2000(cFirmware.aRomData, nBlockNr*64+0x080000, 256, fWriteVerfied) == true)
 				  {
 					if(fWriteVerfied[0] == true)
 					{
@@ -1771,7 +1771,7 @@ namespace LanviVex
 				{
 				  // Default: one 64-byte block per call, numbered directly, with a fixed 530 ms
 				  // timeout.
-				  if(TransferMessageToPIC18FxxxxOk(0x0C, 0x33010000 + (UInt32)nBlockNr, cFirmware.aRomData, (Int32)(nBlockNr*64), 64, Data, 530))
+				  if(TransferMessageToPIC18FxxxxOk(0x0C, 0x33010000 + (UInt32)nBlockNr, cFirmware.aRomData, nBlockNr*64, 64, Data, 530))
 				  {
 					if((Byte)Data[0] == 1)
 					{

@@ -317,7 +317,7 @@ namespace LanviVex
                 nRecordAddress = (uint)((aRow[1] << 8) + aRow[2]);
                 // Resources data goes 0x80000 above its record address, after the 512 KiB MCU
                 // window.
-                nAddress = (UInt32)(nSectionBaseAddress + nRecordAddress + 0x80000);
+                nAddress = nSectionBaseAddress + nRecordAddress + 0x80000;
                 if (cDevice.eDeviceName == DeviceName.BlueCLINO ||
                     cDevice.eDeviceName == DeviceName.BlueMETER_SIGMA ||
                     cDevice.eDeviceName == DeviceName.BlueLEVEL_2D ||

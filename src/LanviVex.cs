@@ -586,12 +586,8 @@ namespace LanviVex {
 	/// </summary>
 	private System.Drawing.Image Image_DeviceCName(DeviceName eDeviceName, DeviceBrand eDeviceBrand) {
     String cDeviceCName = this.Text_DeviceCName( eDeviceName, eDeviceBrand);
-    String cDeviceCName2 = cDeviceCName.Replace('/','_');
-    
-    String cSpecialCName;
-    cSpecialCName = cDeviceCName2 + ".png";
     Assembly assembly = Assembly.GetExecutingAssembly();
-    Stream oStream = assembly.GetManifestResourceStream(typeof(LanviVex), cSpecialCName);
+    Stream oStream = assembly.GetManifestResourceStream(typeof(LanviVex), cDeviceCName.Replace('/','_') + ".png");
     if (oStream != null) {
       // Sets the picture box size mode on every successful lookup, including those made from the
       // constructor.
@@ -800,8 +796,6 @@ namespace LanviVex {
 	    this.textBox_ExecState.Text = this.cDevice.eExecState.ToString();
     }
 
-    ExecState eExecState;
-   
 
     // The timer stays enabled throughout. EnableTimerEventAfter only sets the interval for the
     // next ticks, so a state that does not call it keeps the previous interval.
@@ -992,7 +986,7 @@ namespace LanviVex {
         break;
       }
 
-      switch (eExecState = this.cDevice.Execute(ExecState.Status)) {
+      switch (this.cDevice.Execute(ExecState.Status)) {
       case ExecState.ReadBuildNumber_Done:
 
         // Only a name and brand whose display text is in aDeviceCNames, meaning a bundled picture
@@ -1097,7 +1091,7 @@ namespace LanviVex {
         break;
       }
 
-      switch (eExecState = this.cDevice.Execute(ExecState.Status)) {
+      switch (this.cDevice.Execute(ExecState.Status)) {
       case ExecState.ReadLegacyDeviceSerialNr_Done:
 
 	      // ZeroPlus, MinilevelNT and ClinoPlus only offer serial number entry. Any other legacy
@@ -1321,7 +1315,7 @@ namespace LanviVex {
       this.Write_UpgradeProgress_ProgressBar_Text("upgrading device ...    DO NOT POWER OFF ");
       // Any error, or an answer with a name that is not listed, restarts the build number read.
       // Only the two-minute deadline or Abort ends this loop.
-      switch (eExecState = this.cDevice.Execute(ExecState.Status)) {
+      switch (this.cDevice.Execute(ExecState.Status)) {
       case ExecState.ReadBuildNumber_Done:
         if (this.aDeviceCNames.Contains(this.Text_DeviceCName(this.cDevice.eDeviceName, this.cDevice.eDeviceBrand))) {
 
