@@ -1362,7 +1362,7 @@ namespace LanviVex
 			  ReadRadioOutputPowerLevel(lTempRadioOutputPowerLevel);
 			  fRadioEnable = (((UInt16)(aDataIn[0] >> 16) & 0x000F) > 0x0000);
 
-				if((Int32)(eDeviceBrand) > 3 || (Int32)(eDeviceBrand) < 1)
+				if(eDeviceBrand > DeviceBrand.Dallavel || eDeviceBrand < DeviceBrand.Calsaria)
 				{
 				  eDeviceBrand = DeviceBrand.Calsaria;
 				  if(((UInt16)(aDataIn[0] >> 16) & 0x0080) != 0x0000)
@@ -1403,7 +1403,7 @@ namespace LanviVex
 					  eDeviceType = DeviceType.Wireless;
 					}
 				  }
-				  else if((Int32)(eDeviceType) != 0)
+				  else if(eDeviceType != DeviceType.Cable)
 				  {
 					eDeviceType = DeviceType.Cable;
 					fRadioEnable = false;
@@ -1439,7 +1439,7 @@ namespace LanviVex
 					eDeviceType = DeviceType.Wireless;
 				  }
 				}
-				else if((Int32)(eDeviceType) != 0)
+				else if(eDeviceType != DeviceType.Cable)
 				{
 				  eDeviceType = DeviceType.Cable;
 				  fRadioEnable = false;
