@@ -796,7 +796,6 @@ namespace LanviVex {
 	    this.textBox_ExecState.Text = this.cDevice.eExecState.ToString();
     }
 
-
     // The timer stays enabled throughout. EnableTimerEventAfter only sets the interval for the
     // next ticks, so a state that does not call it keeps the previous interval.
     switch (this.eLoaderState) {
